@@ -1,0 +1,10 @@
+namespace ChangeAndDeletionTooling
+{
+    public enum ChangeDetectionResultType
+    {
+        Unchanged,
+        Created,
+        Updated,
+        Deleted
+    }
+}
