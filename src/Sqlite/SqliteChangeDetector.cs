@@ -204,7 +204,7 @@ namespace ChangeAndDeletionTooling
 
             var connection =
                 new SQLiteConnection(connectionString,
-                    keepAlive: Options.DatabaseFilePath.StartsWith(@"\\"));
+                    Options.DatabaseFilePath.StartsWith(@"\\"));
 
             connection.Open();
             return connection;
