@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Data.SQLite;
 using System.Linq;
 using System.Threading.Tasks;
 using Dapper;
@@ -72,9 +71,8 @@ namespace ChangeAndDeletionTooling.Tests
         {
             string JournalMode(string databaseFilePath)
             {
-                using (var conn = new SQLiteConnection($"Data Source={databaseFilePath};Version=3;"))
+                using (var conn = JobTests.OpenConnection(databaseFilePath))
                 {
-                    conn.Open();
                     return conn.ExecuteScalar<string>("PRAGMA journal_mode;");
                 }
             }

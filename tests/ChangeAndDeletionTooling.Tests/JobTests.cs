@@ -42,6 +42,13 @@ namespace ChangeAndDeletionTooling.Tests
             return Path.Combine(Path.GetTempPath(), "ChangeAndDeletionTooling.Tests-" + Guid.NewGuid() + ".sqlite");
         }
 
+        public static SQLiteConnection OpenConnection(string databaseFilePath)
+        {
+            var conn = new SQLiteConnection($"Data Source={databaseFilePath};Version=3;");
+            conn.Open();
+            return conn;
+        }
+
         public static SqliteChangeDetectorOptions IntOptions(string databaseFilePath)
         {
             return new SqliteChangeDetectorOptions(databaseFilePath, "Item", obj => BasicObjectHashCalculator.CalculateHashFromProperties(obj), obj => ((Item)obj).Id);
@@ -165,17 +172,22 @@ namespace ChangeAndDeletionTooling.Tests
                     return filter.FilterOutUnchanged(json.Select(JToken.Parse)).Select(upsert => JToken.FromObject(upsert).ToString(Formatting.None)).ToArray();
                 }
 
+                string Upsert(string json)
+                {
+                    return "{\"type\":\"upsert\",\"obj\":" + json + "}";
+                }
+
                 var one = "{\"id\":1,\"region\":\"eu\",\"name\":\"one\"}";
                 var two = "{\"id\":2,\"region\":\"eu\",\"name\":\"two\"}";
                 var twoChanged = "{\"id\":2,\"region\":\"eu\",\"name\":\"TWO\"}";
                 var twoElsewhere = "{\"id\":2,\"region\":\"us\",\"name\":\"two\"}";
 
-                Assert.Equal(new[] { one, two }.Select(json => "{\"type\":\"upsert\",\"obj\":" + json + "}"), Upserts(one, two));
-                Assert.Equal(new[] { twoChanged, twoElsewhere }.Select(json => "{\"type\":\"upsert\",\"obj\":" + json + "}"), Upserts(one, twoChanged, twoElsewhere));
+                Assert.Equal(new[] { Upsert(one), Upsert(two) }, Upserts(one, two));
+                Assert.Equal(new[] { Upsert(twoChanged), Upsert(twoElsewhere) }, Upserts(one, twoChanged, twoElsewhere));
                 Assert.Empty(Upserts(one, twoChanged, twoElsewhere));
 
                 filter.DeleteHash(new[] { JToken.Parse(one) });
-                Assert.Equal(new[] { "{\"type\":\"upsert\",\"obj\":" + one + "}" }, Upserts(one, twoChanged));
+                Assert.Equal(new[] { Upsert(one) }, Upserts(one, twoChanged));
             }
             finally
             {
@@ -189,18 +201,16 @@ namespace ChangeAndDeletionTooling.Tests
             var databaseFilePath = NewDatabaseFilePath();
             var accessor = new SqliteDbAccessor(new SqliteDatabaseOptions(databaseFilePath));
 
-            using (var conn = new SQLiteConnection($"Data Source={databaseFilePath};Version=3;"))
+            using (var conn = OpenConnection(databaseFilePath))
             {
-                conn.Open();
                 conn.Execute("CREATE TABLE Items (A int, B int); CREATE INDEX ItemsA ON Items(A); INSERT INTO Items VALUES (1, 2), (3, 4);");
             }
 
             Assert.Equal(new[] { "ok" }, accessor.GetIntegrityCheckResults());
             Assert.True(accessor.DoesIntegrityCheckPass());
 
-            using (var conn = new SQLiteConnection($"Data Source={databaseFilePath};Version=3;"))
+            using (var conn = OpenConnection(databaseFilePath))
             {
-                conn.Open();
                 conn.Execute("PRAGMA writable_schema=ON; UPDATE sqlite_master SET sql = 'CREATE INDEX ItemsA ON Items(B)' WHERE name = 'ItemsA';");
             }
 
