@@ -68,13 +68,13 @@ namespace ChangeAndDeletionTooling
 
         private SQLiteConnection GetOpenConnection()
         {
-            var stringBuilder = $"Data Source={_options.DatabaseFilePath};Version=3;";
+            var connectionString = $"Data Source={_options.DatabaseFilePath};Version=3;";
             if (!string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("DIFFYCACHE_JOURNALMODE")))
             {
-                stringBuilder += $"journal mode={Environment.GetEnvironmentVariable("DIFFYCACHE_JOURNALMODE")};";
+                connectionString += $"journal mode={Environment.GetEnvironmentVariable("DIFFYCACHE_JOURNALMODE")};";
             }
 
-            var conn = new SQLiteConnection(stringBuilder, _options.DatabaseFilePath.StartsWith(@"\\"));
+            var conn = new SQLiteConnection(connectionString, _options.DatabaseFilePath.StartsWith(@"\\"));
             conn.Open();
             return conn;
         }
