@@ -97,11 +97,9 @@ namespace ChangeAndDeletionTooling
 
             var sqliteLocation = string.IsNullOrWhiteSpace(environmentVar) ? 
                 Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) : 
-                Environment.GetEnvironmentVariable("SqliteDbLocation");
+                environmentVar;
 
-            var pathToDirectory = Path.Combine(sqliteLocation, relativeStoragePath);
-
-            DirectoryName = pathToDirectory;
+            DirectoryName = Path.Combine(sqliteLocation, relativeStoragePath);
             DatabaseName = databaseName + ".sqlite";
             HashTableName = "UploadHashs";
 
