@@ -3,7 +3,7 @@ using System;
 namespace ChangeAndDeletionTooling
 {
     /// <summary>
-    /// Options for <see cref="SqliteHashObjectChangeDetector{T}"/> and <see cref="SqliteHashListChangeDetector{T}"/>
+    /// Options for <see cref="SqliteObjectChangeDetectorV2"/>
     /// </summary>
     public class SqliteChangeDetectorOptionsV2 : SqliteDatabaseOptions
     {
@@ -23,7 +23,7 @@ namespace ChangeAndDeletionTooling
         /// <param name="uniqueValueResolver">
         /// <para>
         /// Function that takes an object, and provides some type of string unique identifier that can be used to look up the object in a database.
-        /// This is used to look up the object in the "ObjectHashes" table and match the hash provided against the entity in the database.
+        /// This is used to look up the object in the "ObjectHashesV2" table and match the hash provided against the entity in the database.
         /// </para>
         /// </param>
         public SqliteChangeDetectorOptionsV2(string databaseFilePath, string typeName, Func<object, string> hashResolver, Func<object, string> uniqueValueResolver) : base(databaseFilePath)
